@@ -1,0 +1,10 @@
+namespace Telbezo.Evdavia.Update
+{
+    public delegate void CopyProgressCallback(int progressPercent);    
+
+    internal enum ProgressEventMessageType
+    {
+        EventMessageReportProgress,
+        EventMessageReportMessage
+    }
+}
