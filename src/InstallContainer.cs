@@ -88,7 +88,7 @@ namespace Telbezo.Evdavia.Update
         /// <returns>True if exists a new cont file file</returns>
         public bool ReadContainerFile()
         {
-            const string OsInstallationFolderMountPoint = @"FlashDisk\Autorun";
+            string OsInstallationFolderMountPoint = Path.Combine("FlashDisk", "Autorun");
             if (!this.installerList.InstallerListFileExists())
             {
                 ProgressEvent.ReportMessage(

@@ -97,7 +97,7 @@ namespace Telbezo.Evdavia.Update
         /// <returns>temp filename</returns>
         private static string CreateTempFilename()
         {
-            string filename = Constants.WellKnownPaths.InstallationTempPath + "\\" + "pack";
+            string filename = Path.Combine(Constants.WellKnownPaths.InstallationTempPath, "pack");
 
             int i = 0;
 

@@ -206,15 +206,15 @@ namespace Telbezo.Evdavia.Update
                 Directory.CreateDirectory(Constants.WellKnownPaths.ConfigDataPath);
             }
 
-            File.CreateText(@"\FlashDisk\Data\DowngradeDone.txt").Close();
-            ProgressEvent.InstallationLogTraceMessage(String.Format("IsDowngrade: File {0} was created to indicate downgrade was done", @"\FlashDisk\Data\DowngradeDone.txt"));
+            File.CreateText(Path.Combine(Constants.WellKnownPaths.ConfigDataPath, "DowngradeDone.txt")).Close();
+            ProgressEvent.InstallationLogTraceMessage(String.Format("IsDowngrade: File {0} was created to indicate downgrade was done", Path.Combine(Constants.WellKnownPaths.ConfigDataPath, "DowngradeDone.txt")));
         }
 
         public static void DeleteDowngradeDoneMarkerFile()
         {
-            if (File.Exists(@"\FlashDisk\Data\DowngradeDone.txt"))
+            if (File.Exists(Path.Combine(Constants.WellKnownPaths.ConfigDataPath, "DowngradeDone.txt")))
             {
-                File.Delete(@"\FlashDisk\Data\DowngradeDone.txt");
+                File.Delete(Path.Combine(Constants.WellKnownPaths.ConfigDataPath, "DowngradeDone.txt"));
             }
         }
 

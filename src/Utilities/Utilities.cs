@@ -243,7 +243,7 @@ namespace Telbezo.Evdavia.Update
         }
 
         
-        public static void CopyDataChunkwise(Stream inputStream, BinaryWriter outputWriter, int length, CopyProgressCallback copyProgressCallback)
+        public static void CopyDataChunkwise(this Stream inputStream, BinaryWriter outputWriter, int length, CopyProgressCallback copyProgressCallback)
         {
             if (length < 1)
             {

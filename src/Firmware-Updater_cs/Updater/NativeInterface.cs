@@ -7,6 +7,11 @@ using System.Diagnostics.CodeAnalysis;
 namespace Telbezo.Evdavia.Update.OsInterface
 {
     /// <summary>
+    /// Progress callback of the TELBEZOUpdate flash functions (state is one of the UpdateState constants)
+    /// </summary>
+    internal delegate int ProgressCallback(uint state, uint progress);
+
+    /// <summary>
     /// Constants and struct used to call native code pinvoke
     /// </summary>
     static class NativeConstantsAndTypes

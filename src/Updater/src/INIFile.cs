@@ -112,7 +112,7 @@ namespace Telbezo.Evdavia.Update
         /// <summary>
         /// Gets the section names from the ini file.
         /// </summary>
-        public IEnumerable<string> GetSectionNames()
+        public List<string> GetSectionNames()
         {
             var iniFile = new IniFileLight(path);
             return iniFile.Sections.Select(section => section.Key).ToList();

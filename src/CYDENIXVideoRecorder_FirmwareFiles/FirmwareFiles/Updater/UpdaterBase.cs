@@ -622,7 +622,7 @@ namespace Telbezo.Evdavia.Update
             string dataFolder = Path.Combine(tempFolder, "Data");
             if (Directory.Exists(dataFolder))
             {
-                string presetsFolder = Path.Combine(tempFolder, "Data\\Presets");
+                string presetsFolder = Path.Combine(tempFolder, "Data", "Presets");
                 if (Directory.Exists(presetsFolder))
                 {
                     // get presets package and check compatibility and signature
@@ -631,7 +631,7 @@ namespace Telbezo.Evdavia.Update
                     CheckApplicationCompatibility(presetManifest.RequiredAppVersion, installPackage);
                 }
                 // check data folder
-                if (Directory.Exists(Path.Combine(tempFolder, @"Data\MachineObjectStore")))
+                if (Directory.Exists(Path.Combine(tempFolder, "Data", "MachineObjectStore")))
                 {
                     CheckDataCompatibility(new DataManifest(Path.Combine(dataFolder, "DataManifest.xml")));
                 }
@@ -706,7 +706,7 @@ namespace Telbezo.Evdavia.Update
         /// <param name="tempFolder">temporary folder with extracted content</param>
         protected void DeletePresetsFolderFromInstallFolder(string tempFolder)
         {
-            string dataFolder = Path.Combine(tempFolder, "Data\\Presets");
+            string dataFolder = Path.Combine(tempFolder, "Data", "Presets");
             Utilities.DeleteDirectory(dataFolder);
         }
 

@@ -320,7 +320,7 @@ namespace Telbezo.Evdavia.Update
                 DirectoryInfo sourceDir;
                 switch (backupContentType)
                 {
-                    case UserBackupContentType.EverythingUnencrypted:
+                    case UserBackupContentType.Full:
                         // Copy Application - folder and reencrypt if needed
                         sourceDir = new DirectoryInfo(appPath);
                         if (sourceDir.Exists)
@@ -341,7 +341,7 @@ namespace Telbezo.Evdavia.Update
                         sourceDir = new DirectoryInfo(Constants.WellKnownPaths._PresetsPath_);
                         if (sourceDir.Exists)
                         {
-                            DirectoryInfo targetDir = new DirectoryInfo(Path.Combine(tempContentDir, "Data\\Presets"));
+                            DirectoryInfo targetDir = new DirectoryInfo(Path.Combine(tempContentDir, "Data", "Presets"));
                             Utilities.IterateDirectoryRecursive(sourceDir, targetDir, null, CopyEncryptFile);
                         }
                         break;
