@@ -61,7 +61,7 @@ namespace Telbezo.Evdavia.Update.Tests
                 new PackFile("Application/DataManifest.xml", dataManifest),
                 new PackFile("Data/DataManifest.xml", dataManifest),
                 new PackFile("Data/Settings.xml", "<Settings>" + version + "</Settings>"),
-                new PackFile("Data/Presets/PresetsManifest.xml", "<Manifest><Presets Version=\"1.0.0.0\"><RequiredAppVersion Version=\"1.1\"/>"
+                new PackFile("Data/Presets/PresetsManifest.xml", "<Manifest><Presets Version=\"1.0.0.0\"><RequiredAppVersion Version=\"" + new Version(version).ToString(2) + "\"/>"
                     + "<Preset name=\"Standard\"><Option>RTC</Option><Option>LSI</Option><InfoDescription>Default</InfoDescription></Preset></Presets></Manifest>"),
                 new PackFile("Data/Presets/Standard.preset", "preset"),
             };
