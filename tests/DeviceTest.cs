@@ -34,7 +34,7 @@ namespace Telbezo.Evdavia.Update.Tests
 
         public void Dispose()
         {
-            Console.SetOut(previousOut); File.WriteAllText("/tmp/last-display.txt", Display); try { File.Copy(Path.Combine(Root, "FlashDisk/Log/UpdateLog.txt"), "/tmp/last-log.txt", true); } catch (IOException) { } //DEBUG
+            Console.SetOut(previousOut);
             Directory.SetCurrentDirectory(previousDirectory);
             Directory.Delete(Root, true);
         }
