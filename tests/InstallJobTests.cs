@@ -31,6 +31,7 @@ namespace Telbezo.Evdavia.Update.Tests
             Assert.Equal(0, Run("-c", "-gui", "-splash"));
 
             Assert.Contains("OperatingSystem=17 bytes", Read("Device.ini"));
+            Assert.Contains("[splash] shown", Display);
             Assert.Contains("[device] rebooting", Display);
             Assert.Contains("[slot 3] Caution: Do NOT switch off the device now!", Display);
             Assert.False(File.Exists(Path.Combine("FlashDisk", "Application", "Base.dll")));

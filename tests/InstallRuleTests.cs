@@ -21,7 +21,7 @@ namespace Telbezo.Evdavia.Update.Tests
         [InlineData("magic", "Invalid Magic Number")]
         [InlineData("version", "Version 2 not supported")]
         [InlineData("offsets", "Invalid package offsets")]
-        [InlineData("oem", "ID: 4711, pkg ID: 1")]
+        [InlineData("oem", "Installed key: 'OEM key' ID: 4711, pkg ID: 1")]
         [InlineData("signatureKey", "Unknown signature key version: 2")]
         [InlineData("encryptionKey", "Unknown encryption key: KeyType=EncryptionOem, Version=3")]
         [InlineData("twoContainers", "More than one container file found")]

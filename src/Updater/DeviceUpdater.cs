@@ -45,7 +45,7 @@ namespace Telbezo.Evdavia.Update
                 default:
                     throw new UpdaterException("Unknown key type: " + nativeKeyInfo.KeyType);
             }
-            string desc = nativeKeyInfo.DescriptionBytes.AsciiBytesToString(0, nativeKeyInfo.DescriptionBytes.Length);
+            string desc = System.Text.Encoding.Unicode.GetString(nativeKeyInfo.DescriptionBytes).TrimEnd('\0');
             return new KeyInfo(type, (uint)nativeKeyInfo.KeyVersion, desc);
         }
     }
