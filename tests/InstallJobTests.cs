@@ -159,6 +159,7 @@ namespace Telbezo.Evdavia.Update.Tests
                 System.Threading.Thread.Sleep(1500);
                 bool halted = !updater.HasExited;
                 updater.Kill();
+                updater.WaitForExit();
                 Assert.True(halted);
             }
 
