@@ -18,10 +18,6 @@ namespace Telbezo.Evdavia.Update.OsInterface
 
         public SsmInterface(KeyType encryptionKeyType, uint signatureKeyVersion, uint encryptionKeyVersion)
         {
-            if (encryptionKeyType == KeyType.Signature)
-            {
-                throw new UpdaterException("Signature key can not be used for encryption");
-            }
             nativeEncryptionKeyType = ToNativeKeyType(encryptionKeyType);
             SignatureKeyVersion = signatureKeyVersion;
             EncryptionKeyVersion = encryptionKeyVersion;
