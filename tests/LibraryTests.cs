@@ -144,18 +144,24 @@ namespace Telbezo.Evdavia.Update.Tests
             new Random(1).NextBytes(data);
             File.WriteAllBytes(Path.Combine("FlashDisk", "Data", "Large.bin"), data);
             Exception refused = null;
+            Exception secondBackupRefused = null;
 
             using (var backuper = new Backuper())
+            using (var second = new Backuper())
             {
                 var backup = new Thread(() => backuper.CreateUserBackup("large", UserBackupContentType.DataOnly));
                 backup.Start();
                 SpinWait.SpinUntil(() => Backuper.IsBusy, 10000);
                 refused = Record.Exception(() => backuper.GetNumberOfChunksForBackup(Path.Combine("FlashDisk", "Data", "Large.bin")));
+                secondBackupRefused = Record.Exception(() => second.CreateUserBackup("second", UserBackupContentType.DataOnly));
                 backup.Join();
             }
 
-            Assert.IsType<BackuperException>(refused);
-            Assert.StartsWith("A backup/restore is already running.", refused.Message);
+            foreach (Exception e in new[] { refused, secondBackupRefused })
+            {
+                Assert.IsType<BackuperException>(e);
+                Assert.StartsWith("A backup/restore is already running.", e.Message);
+            }
             Assert.False(Backuper.IsBusy);
             Assert.True(File.Exists(BackupPack));
         }

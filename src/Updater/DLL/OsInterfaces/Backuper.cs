@@ -42,7 +42,17 @@ namespace Telbezo.Evdavia.Update
 
         private void WorkCreateUserBackup(string comment, UserBackupContentType backupContentType)
         {
-            using (BusyRegion.Enter())
+            IDisposable busyRegion;
+            try
+            {
+                busyRegion = BusyRegion.Enter();
+            }
+            catch (BackuperException e)
+            {
+                _exceptionThrownInWorkerThread = e;
+                return;
+            }
+            using (busyRegion)
             {
                 string msg = string.Format("Creating user backup [{0}] comment={1}", backupContentType, comment);
                 UpdaterLog.Instance.AddLogEntry(UpdaterLogSeverityLevel.Info, msg);
