@@ -24,8 +24,10 @@ namespace Telbezo.Evdavia.Update.Tests
         [Fact]
         public void ContainerFromUsbStickFlashesTheOsRebootsAndGoesOnAtTheNextStart()
         {
+            byte[] noise = new byte[24000000];
+            new Random(1).NextBytes(noise);
             string scripts = PackageBuilder.WritePack(Path.Combine("Packs", "scripts.pack"), PackageType.PALscripts, "1.0.0.0",
-                new[] { new PackFile("PALscripts/run.pal", "script", signed: true) });
+                new[] { new PackFile("PALscripts/run.pal", "script", signed: true), new PackFile("PALscripts/big.pal", Convert.ToBase64String(noise), signed: true) });
             PackageBuilder.WriteContainer(Path.Combine("USBDisk", "update.cont3"), AppPack("1.1.0.0"), scripts, OsPack("1.0.12000.0"));
 
             Assert.Equal(0, Run("-c", "-gui", "-splash"));
@@ -34,6 +36,7 @@ namespace Telbezo.Evdavia.Update.Tests
             Assert.Contains("[splash] shown", Display);
             Assert.Contains("[device] rebooting", Display);
             Assert.Contains("[slot 3] Caution: Do NOT switch off the device now!", Display);
+            Assert.Contains("[slot 1] Extract package PALscripts file from container file" + Environment.NewLine + "[slot 0] Progress: 100 %", Display);
             Assert.False(File.Exists(Path.Combine("FlashDisk", "Application", "Base.dll")));
             Assert.True(InstallerListExists);
 

@@ -93,10 +93,17 @@ namespace Telbezo.Evdavia.Update.Tests
         [Fact]
         public void NoBackupIsCreatedWithoutAnInstalledApplication()
         {
-            CreateBackup(UserBackupContentType.Full);
+            using (var backuper = new Backuper())
+            {
+                Assert.StartsWith("Backup could not be created since no application is installed.", Assert.Throws<BackuperException>(
+                    () => backuper.CreateUserBackup("Diagnostic Backup", UserBackupContentType.Full)).Message);
+                Assert.False(File.Exists(BackupPack));
+                Assert.Contains("Backup could not be created since no application is installed.", Log);
 
-            Assert.False(File.Exists(BackupPack));
-            Assert.Contains("Backup could not be created since no application is installed.", Log);
+                InstallApp();
+                backuper.CreateUserBackup("Diagnostic Backup", UserBackupContentType.Full);
+            }
+            Assert.True(File.Exists(BackupPack));
         }
 
         [Fact]

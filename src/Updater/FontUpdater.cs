@@ -65,6 +65,7 @@ namespace Telbezo.Evdavia.Update
                 
                 process.WorkingDirectory = workingDir;
                 process.FileName = "FlashDisk\\Fonts\\WriteFontReg.exe";
+                process.Arguments = options;
 
                 ProgressEvent.InstallationLogTraceMessage(string.Format("calling {0} in working dir: {1}", process.FileName, process.WorkingDirectory));
 

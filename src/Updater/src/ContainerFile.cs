@@ -235,7 +235,7 @@ namespace Telbezo.Evdavia.Update
                             bytesToTransfer -= sizeToRead;
 
                             message = string.Format("Extract package {0} file from container file", header.PackHeader.PackageType);
-                            ProgressEvent.ReportProgress(this, message, (bytesTransferred*100)/packSize);
+                            ProgressEvent.ReportProgress(this, message, (int)(((long)bytesTransferred*100)/packSize));
                         }
                     }
                 }

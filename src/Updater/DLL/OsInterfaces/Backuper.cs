@@ -29,6 +29,7 @@ namespace Telbezo.Evdavia.Update
 
         public void CreateUserBackup(string comment, UserBackupContentType backupContentType)
         {
+            _exceptionThrownInWorkerThread = null;
             Thread backupThread = new Thread(() => WorkCreateUserBackup(comment, backupContentType));
             backupThread.Priority = ThreadPriority.BelowNormal;
             backupThread.Start();
@@ -80,6 +81,11 @@ namespace Telbezo.Evdavia.Update
                     if (packageHeader != null)
                     {
                         UpdaterLog.Instance.AddLogEntry(UpdaterLogSeverityLevel.Info, "User backup created: " + packageHeader);
+                    }
+                    else
+                    {
+                        _exceptionThrownInWorkerThread = new BackuperException("Backup could not be created since no application is installed.");
+                        return;
                     }
 
                     msg = string.Format("Finished user backup [{0}]", backupContentType);
