@@ -268,14 +268,15 @@ namespace Telbezo.Evdavia.Update.Tests
         [Fact]
         public void ArgumentsParseTheParameterForms()
         {
-            var arguments = new Telbezo.Evdavia.Arguments(new[] { "-param1", "value1", "--param2", "/param3:\"Test-:-work\"", "/param4=happy", "-param5", "'nice'" });
+            var arguments = new Telbezo.Evdavia.Arguments(new[] { "-param1", "value1", "--param2", "/param3:\"Test-:-work\"", "/param4=happy", "-param5", "'--=nice=--'", "-param6", "C:\\value6" });
 
             Assert.Equal("value1", arguments["param1"]);
             Assert.Equal("true", arguments["param2"]);
             Assert.Equal("Test-:-work", arguments["param3"]);
             Assert.Equal("happy", arguments["param4"]);
-            Assert.Equal("nice", arguments["param5"]);
-            Assert.False(arguments.Contains("param6"));
+            Assert.Equal("--=nice=--", arguments["param5"]);
+            Assert.Equal("C:\\value6", arguments["param6"]);
+            Assert.False(arguments.Contains("param7"));
         }
 
         [Fact]

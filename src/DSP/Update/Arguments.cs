@@ -29,6 +29,11 @@ namespace Telbezo.Evdavia
                 // Look for new parameters (-,/ or --) and a
                 // possible enclosed value (=,:)
                 var parts = splitter.Split(txt, 3);
+                if (parts[0].Length > 0)
+                {
+                    // No leading -, / or --: the whole text is a value
+                    parts = new[] { txt };
+                }
 
                 switch (parts.Length)
                 {
