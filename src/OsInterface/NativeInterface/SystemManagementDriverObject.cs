@@ -6,6 +6,7 @@ namespace Telbezo.Evdavia.Update.OsInterface
     {
         private static int liveInstances = 0;
         private static readonly object lockTarget = new Object();
+        private bool disposed;
 
         protected SystemManagementDriverObject()
         {
@@ -35,6 +36,11 @@ namespace Telbezo.Evdavia.Update.OsInterface
         {
             lock (lockTarget)
             {
+                if (disposed)
+                {
+                    return;
+                }
+                disposed = true;
                 liveInstances--;
                 if (liveInstances == 0)
                 {
