@@ -345,7 +345,7 @@ namespace Telbezo.Evdavia.Update
                             Utilities.IterateDirectoryRecursive(sourceDir, targetDir, null, CopyReencryptFile);
                         }
                         // Copy Firmware - folder   -  encrypted
-                        sourceDir = new DirectoryInfo(Constants.WellKnownPaths._FirmwarePath_);
+                        sourceDir = new DirectoryInfo(Constants.WellKnownPaths.FirmwarePath);
                         if (sourceDir.Exists)
                         {
                             DirectoryInfo targetDir = new DirectoryInfo(Path.Combine(tempContentDir, "Firmware"));
@@ -354,7 +354,7 @@ namespace Telbezo.Evdavia.Update
                         }
 
                         // Copy PAL-presets folder   -  encrypted
-                        sourceDir = new DirectoryInfo(Constants.WellKnownPaths._PresetsPath_);
+                        sourceDir = new DirectoryInfo(Constants.WellKnownPaths.PresetsPath);
                         if (sourceDir.Exists)
                         {
                             DirectoryInfo targetDir = new DirectoryInfo(Path.Combine(tempContentDir, "Data", "Presets"));
@@ -373,7 +373,7 @@ namespace Telbezo.Evdavia.Update
                     Utilities.IterateDirectoryRecursive(sourceDir, targetDir, null, CopyFile);
                 }
                 // Copy the script folders into the PALscripts folder    -  encrypted
-                sourceDir = new DirectoryInfo(Constants.WellKnownPaths._ScriptsPath_);
+                sourceDir = new DirectoryInfo(Constants.WellKnownPaths.ScriptsPath);
                 if (sourceDir.Exists)
                 {
                     DirectoryInfo targetDir = new DirectoryInfo(Path.Combine(tempContentDir, "PALscripts"));

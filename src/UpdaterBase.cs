@@ -527,18 +527,18 @@ namespace Telbezo.Evdavia.Update
         protected void CopyFirmwareFilesUnencrypted(
             InstallPackage installPackage, string tempFolder, SsmInterface ssmInterface)
         {
-            if (Directory.Exists(Constants.WellKnownPaths._UpdatePath_))
+            if (Directory.Exists(Constants.WellKnownPaths.UpdatePath))
             {
-                Utilities.DeleteDirectory(Constants.WellKnownPaths._UpdatePath_);
+                Utilities.DeleteDirectory(Constants.WellKnownPaths.UpdatePath);
             }
-            if (Directory.Exists(Constants.WellKnownPaths._FirmwarePath_))
+            if (Directory.Exists(Constants.WellKnownPaths.FirmwarePath))
             {
-                Utilities.DeleteDirectory(Constants.WellKnownPaths._FirmwarePath_);
+                Utilities.DeleteDirectory(Constants.WellKnownPaths.FirmwarePath);
             }
 
 
             // create new firmware folder
-            Directory.CreateDirectory(Constants.WellKnownPaths._FirmwarePath_);
+            Directory.CreateDirectory(Constants.WellKnownPaths.FirmwarePath);
 
             string firmwareFolder = Path.Combine(tempFolder, "Firmware");
             if (Directory.Exists(firmwareFolder))
@@ -548,7 +548,7 @@ namespace Telbezo.Evdavia.Update
                 FirmwareManifest firmwareManifest = new FirmwareManifest(firmwareManifestPath);
                 CheckApplicationCompatibility(firmwareManifest.RequiredAppVersion, installPackage);
     
-                Utilities.IterateDirectoryRecursive(new DirectoryInfo(firmwareFolder), new DirectoryInfo(Constants.WellKnownPaths._FirmwarePath_),
+                Utilities.IterateDirectoryRecursive(new DirectoryInfo(firmwareFolder), new DirectoryInfo(Constants.WellKnownPaths.FirmwarePath),
                                                     string.Empty, delegate(string source, string dest)
                                                     {
                                                         CopyFileUnencrypted(ssmInterface, source, dest);
@@ -565,17 +565,17 @@ namespace Telbezo.Evdavia.Update
         protected void CopyScriptFilesUnencrypted(
             InstallPackage installPackage, string tempFolder, SsmInterface ssmInterface)
         {
-            if (Directory.Exists(Constants.WellKnownPaths._ScriptsPath_))
+            if (Directory.Exists(Constants.WellKnownPaths.ScriptsPath))
             {
-                Utilities.DeleteDirectory(Constants.WellKnownPaths._ScriptsPath_);
+                Utilities.DeleteDirectory(Constants.WellKnownPaths.ScriptsPath);
             }
             // create new script folder
-            Directory.CreateDirectory(Constants.WellKnownPaths._ScriptsPath_);
+            Directory.CreateDirectory(Constants.WellKnownPaths.ScriptsPath);
             string scriptFolder = Path.Combine(tempFolder, "PALscripts");
             if (Directory.Exists(scriptFolder))
             {
                 Utilities.IterateDirectoryRecursive(new DirectoryInfo(scriptFolder), 
-                    new DirectoryInfo(Constants.WellKnownPaths._ScriptsPath_),
+                    new DirectoryInfo(Constants.WellKnownPaths.ScriptsPath),
                     string.Empty, delegate(string source, string dest)
                     {
                         CopyFileUnencrypted(ssmInterface, source, dest);
@@ -592,17 +592,17 @@ namespace Telbezo.Evdavia.Update
         protected void CopyHostDownloadUnencrypted(
             InstallPackage installPackage, string tempFolder, SsmInterface ssmInterface)
         {
-            if (Directory.Exists(Constants.WellKnownPaths._HostDownloadPath_))
+            if (Directory.Exists(Constants.WellKnownPaths.HostDownloadPath))
             {
-                Utilities.DeleteDirectory(Constants.WellKnownPaths._HostDownloadPath_);
+                Utilities.DeleteDirectory(Constants.WellKnownPaths.HostDownloadPath);
             }
             // create new host download folder
-            Directory.CreateDirectory(Constants.WellKnownPaths._HostDownloadPath_);
+            Directory.CreateDirectory(Constants.WellKnownPaths.HostDownloadPath);
             string hostDownloadFolder = Path.Combine(tempFolder, "HostDnLoad");
             if (Directory.Exists(hostDownloadFolder))
             {
                 Utilities.IterateDirectoryRecursive(new DirectoryInfo(hostDownloadFolder),
-                    new DirectoryInfo(Constants.WellKnownPaths._HostDownloadPath_),
+                    new DirectoryInfo(Constants.WellKnownPaths.HostDownloadPath),
                     string.Empty, delegate(string source, string dest)
                     {
                         CopyFileUnencrypted(ssmInterface, source, dest);
@@ -636,13 +636,13 @@ namespace Telbezo.Evdavia.Update
                     CheckDataCompatibility(new DataManifest(Path.Combine(dataFolder, "DataManifest.xml")));
                 }
                
-                Utilities.IterateDirectoryRecursive(new DirectoryInfo(presetsFolder), new DirectoryInfo(Constants.WellKnownPaths._PresetsPath_),
+                Utilities.IterateDirectoryRecursive(new DirectoryInfo(presetsFolder), new DirectoryInfo(Constants.WellKnownPaths.PresetsPath),
                                                     string.Empty, delegate(string source, string dest)
                                                     {
                                                         CopyFileUnencrypted(ssmInterface, source, dest);
                                                     });
                 Utilities.DeleteDirectory(presetsFolder);
-                Utilities.DeleteDirectory(Constants.WellKnownPaths._OldPresetsPath_);
+                Utilities.DeleteDirectory(Constants.WellKnownPaths.OldPresetsPath);
                 // copy data folder
                 Utilities.IterateDirectoryRecursive(new DirectoryInfo(dataFolder), new DirectoryInfo(Constants.WellKnownPaths.ConfigDataPath),
                                                     string.Empty, delegate(string source, string dest)
@@ -670,9 +670,9 @@ namespace Telbezo.Evdavia.Update
             // delete previous application
             Utilities.DeleteDirectory(Constants.WellKnownPaths.ApplicationPath);
             Utilities.DeleteDirectory(Constants.WellKnownPaths.ExtensionPath);
-            Utilities.DeleteDirectory(Constants.WellKnownPaths._UpdatePath_);
-            Utilities.DeleteDirectory(Constants.WellKnownPaths._FirmwarePath_);
-            Utilities.DeleteDirectory(Constants.WellKnownPaths._PresetsPath_);
+            Utilities.DeleteDirectory(Constants.WellKnownPaths.UpdatePath);
+            Utilities.DeleteDirectory(Constants.WellKnownPaths.FirmwarePath);
+            Utilities.DeleteDirectory(Constants.WellKnownPaths.PresetsPath);
 
             // generate new session key
             ssmInterface.CreateNewSessionKey();
@@ -721,11 +721,11 @@ namespace Telbezo.Evdavia.Update
             Utilities.DeleteDirectory(Constants.WellKnownPaths.ApplicationPath);
             Utilities.DeleteDirectory(Constants.WellKnownPaths.ExtensionPath);
             Utilities.DeleteDirectory(Constants.WellKnownPaths.ConfigDataPath);
-            Utilities.DeleteDirectory(Constants.WellKnownPaths._UpdatePath_);
-            Utilities.DeleteDirectory(Constants.WellKnownPaths._FirmwarePath_);
-            Utilities.DeleteDirectory(Constants.WellKnownPaths._PresetsPath_);
-            Utilities.DeleteDirectory(Constants.WellKnownPaths._ScriptsPath_);
-            Utilities.DeleteDirectory(Constants.WellKnownPaths._HostDownloadPath_);
+            Utilities.DeleteDirectory(Constants.WellKnownPaths.UpdatePath);
+            Utilities.DeleteDirectory(Constants.WellKnownPaths.FirmwarePath);
+            Utilities.DeleteDirectory(Constants.WellKnownPaths.PresetsPath);
+            Utilities.DeleteDirectory(Constants.WellKnownPaths.ScriptsPath);
+            Utilities.DeleteDirectory(Constants.WellKnownPaths.HostDownloadPath);
             OsServicesInterface.ClearAppVersion();
         }
     }
