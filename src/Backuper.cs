@@ -6,8 +6,6 @@ using System.Threading;
 using Telbezo.Evdavia.DotNetIniFiles;
 using Telbezo.Evdavia.Update.OsInterface;
 using Ionic.Utils.Zip;
-using Constants = Telbezo.Evdavia.Update.Constants;
-using SsmInterface = Telbezo.Evdavia.Update.OsInterface.SsmInterface;
 
 namespace Telbezo.Evdavia.Update
 {

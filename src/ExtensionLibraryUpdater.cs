@@ -5,8 +5,6 @@ using Telbezo.Evdavia.Update.OsInterface;
 
 namespace Telbezo.Evdavia.Update
 {
-    using Constants = Telbezo.Evdavia.Update.Constants;
-
     internal sealed class ExtensionLibraryUpdater : UpdaterBase
     {
         #region constructors

@@ -20,7 +20,7 @@ namespace Telbezo.Evdavia.Update
         }
         #endregion
 
-        #region Overrides of ProcedureBase
+        #region Overrides of UpdaterBase
         /// <summary>
         /// Checks if assumptions are fullfilled before that install procedure itself starts.
         /// </summary>

@@ -51,7 +51,6 @@ namespace Telbezo.Evdavia.Update
             this.packagePath = packagePath;
         }
         #region IDisposable Members
-        #region IDisposable Members
         /// <summary>
         /// Destructor
         /// </summary>
@@ -81,7 +80,6 @@ namespace Telbezo.Evdavia.Update
             disposed = true;
             // currently nothing to do
         }
-        #endregion
         #endregion
 
         #region IUpdater Members
