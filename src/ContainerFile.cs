@@ -59,7 +59,7 @@ namespace Telbezo.Evdavia.Update
                     throw new Update.UpdaterException(debugMessage);
                 }
 
-                if (!Update.OsInterface.SsmInterface.ValidateKeyExists(0, header.SignatureKeyVersion))
+                if (!Update.OsInterface.SsmInterface.ValidateKeyExists((UInt32)KeyType.Signature, header.SignatureKeyVersion))
                 {
                     throw new Update.UpdaterException(String.Format("Invalid PACK header: Unknown signature key version: {0}",
                         header.SignatureKeyVersion));

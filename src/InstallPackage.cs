@@ -14,7 +14,7 @@ namespace Telbezo.Evdavia.Update
         protected const int MaxCommentLength = 160;
         private const uint version = 4;    //The version of the package header
 
-        private readonly byte[][] binaryDataList = new byte[6][];
+        private readonly byte[][] binaryDataList = new byte[dataLength][];
 	    private const int dataLength = 6;
 		private string bodyFile;
         private DataSegment content;

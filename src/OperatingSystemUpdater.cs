@@ -91,21 +91,17 @@ namespace Telbezo.Evdavia.Update
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "This is an external dll and the handling is according to their doc's.")]
         private int OnProgressChanged(uint state, uint progress)
         {
-            const uint AND1_STATE_READ_IMAGE = 1;
-            const uint AND1_STATE_ERASE = 2;
-            const uint AND1_STATE_WRITE = 4;
-
             string message = string.Empty;
 
             switch (state)
             {
-                case AND1_STATE_ERASE:
+                case NativeConstantsAndTypes.UpdateStateFlashErase:
                     message = "Deleting flash memory";
                     break;
-                case AND1_STATE_WRITE:
+                case NativeConstantsAndTypes.UpdateStateFlashWrite:
                     message = "Writing flash memory";
                     break;
-                case AND1_STATE_READ_IMAGE:
+                case NativeConstantsAndTypes.UpdateStateReadVerify:
                     message = "Reading and validating image";
                     break;
             }
