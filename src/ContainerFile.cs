@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
+using Telbezo.Evdavia.Update.OsInterface;
 
 namespace Telbezo.Evdavia.Update
 {
@@ -38,7 +39,7 @@ namespace Telbezo.Evdavia.Update
 
         private static void ValidatePackHeaders(IEnumerable<PackInstallInfo> installList)
         {
-            var oemId = Update.OsInterface.SsmInterface.ReadOemId();
+            var oemId = SsmInterface.ReadOemId();
 
             foreach (var pkg in installList)
             {
@@ -48,7 +49,7 @@ namespace Telbezo.Evdavia.Update
                 {
                     var debugMessage = string.Format("Invalid PACK header: Wrong OEM ID. Package={0}, Installed={1}", header.OemIdentifier, oemId);
 
-                    foreach(var ki in Update.OsInterface.SsmInterface.ReadKeyDescriptions())
+                    foreach(var ki in SsmInterface.ReadKeyDescriptions())
                     {
                         if (ki.KeyType == KeyType.EncryptionOem)
                         {
@@ -56,19 +57,19 @@ namespace Telbezo.Evdavia.Update
                         }
                     }
 
-                    throw new Update.UpdaterException(debugMessage);
+                    throw new UpdaterException(debugMessage);
                 }
 
-                if (!Update.OsInterface.SsmInterface.ValidateKeyExists((UInt32)KeyType.Signature, header.SignatureKeyVersion))
+                if (!SsmInterface.ValidateKeyExists((UInt32)KeyType.Signature, header.SignatureKeyVersion))
                 {
-                    throw new Update.UpdaterException(String.Format("Invalid PACK header: Unknown signature key version: {0}",
+                    throw new UpdaterException(String.Format("Invalid PACK header: Unknown signature key version: {0}",
                         header.SignatureKeyVersion));
                 }
 
-                if (!Update.OsInterface.SsmInterface.ValidateKeyExists((UInt32)header.EncryptionKeyType,
+                if (!SsmInterface.ValidateKeyExists((UInt32)header.EncryptionKeyType,
                                                                   header.EncryptionKeyVersion))
                 {
-                    throw new Update.UpdaterException(String.Format("Invalid PACK header: Unknown encryption key: KeyType={0}, Version={1}",
+                    throw new UpdaterException(String.Format("Invalid PACK header: Unknown encryption key: KeyType={0}, Version={1}",
                         header.EncryptionKeyType, header.EncryptionKeyVersion));
                 }
             }
@@ -159,7 +160,7 @@ namespace Telbezo.Evdavia.Update
 
             if (checkIfMoreThenOneFile && numFiles > 1)
             {
-                throw new Update.UpdaterException(
+                throw new UpdaterException(
                     String.Format("Cont file format error. Found {0} Pack files of type {1} found.",
                                   numFiles, packType));
             }
@@ -182,7 +183,7 @@ namespace Telbezo.Evdavia.Update
 
             if (installList.Any())
             {
-                throw new Update.UpdaterException(
+                throw new UpdaterException(
                     String.Format("Cont file format error: found unknown package type {0}.",
                                   installList.First().PackHeader.PackageType));
             }

@@ -25,12 +25,12 @@ namespace Telbezo.Evdavia.Update
 
         #region Methods
 
-        protected override void ValidateBodySignatures(Telbezo.Evdavia.Update.OsInterface.SsmInterface ssmInterface, string folder)
+        protected override void ValidateBodySignatures(SsmInterface ssmInterface, string folder)
         {
             ValidateSignatures(ssmInterface, folder);
         }
 
-        protected override void OnInstall(InstallPackage installPackage, DirectoryInfo tempContentFolder, Telbezo.Evdavia.Update.OsInterface.SsmInterface ssmInterface, IRebootHelper rebootHelper)
+        protected override void OnInstall(InstallPackage installPackage, DirectoryInfo tempContentFolder, SsmInterface ssmInterface, IRebootHelper rebootHelper)
         {
             Version runningOsVersion = OsServicesInterface.GetOsVersion();
             Version newOsVersion = installPackage.Header.ContentVersion;
