@@ -34,7 +34,7 @@ namespace Telbezo.Evdavia.Update
         {
             // check all extensionlibraries for validity with the currently installed application (required app version)
             ProgressEvent.ReportProgress(this, "Validating platform compatibility", 0);
-            this.CheckIfExtensionsionAreCompatibleWithCurrentInstalledApplication(installPackage, ssmInterface, tempContentFolder.FullName, tempContentFolder.FullName);
+            this.CheckIfExtensionsAreCompatibleWithCurrentInstalledApplication(installPackage, ssmInterface, tempContentFolder.FullName, tempContentFolder.FullName);
 
             this.CopyApplicationFilesWithEncryption(tempContentFolder.FullName, ssmInterface);
             this.CopyConfigurationFilesUnencrypted(installPackage, tempContentFolder.FullName, ssmInterface);
@@ -45,7 +45,7 @@ namespace Telbezo.Evdavia.Update
         #region privates
 
         // this method recursivly searches all subfolders for a extensionlibraries that need the current installed application version
-        private void CheckIfExtensionsionAreCompatibleWithCurrentInstalledApplication(InstallPackage installPackage, SsmInterface ssmInterface, string tempFolder, string rootFolder)
+        private void CheckIfExtensionsAreCompatibleWithCurrentInstalledApplication(InstallPackage installPackage, SsmInterface ssmInterface, string tempFolder, string rootFolder)
         {
             if (!Directory.Exists(rootFolder))
             {
@@ -56,7 +56,7 @@ namespace Telbezo.Evdavia.Update
             string[] folders = Directory.GetDirectories(rootFolder);
             foreach (string directory in folders)
             {
-                this.CheckIfExtensionsionAreCompatibleWithCurrentInstalledApplication(installPackage, ssmInterface, tempFolder, directory);
+                this.CheckIfExtensionsAreCompatibleWithCurrentInstalledApplication(installPackage, ssmInterface, tempFolder, directory);
             }
 
             // Search for extension library DLLs and check their manifest content for the required installed application version

@@ -29,8 +29,8 @@ namespace Telbezo.Evdavia.Update
         {
             get
             {
-                const string versionPattern = "Firmware";
-                string version = manifest.GetAttribute(versionPattern, "Version");
+                const string Group = "Firmware";
+                string version = manifest.GetAttribute(Group, "Version");
                 try
                 {
                     return new Version(version);
@@ -46,8 +46,8 @@ namespace Telbezo.Evdavia.Update
         {
             get
             {
-                const string versionPattern = "Firmware";
-                string appVersion = manifest.GetAttribute(versionPattern, "RequiredAppVersion", "Version");
+                const string Group = "Firmware";
+                string appVersion = manifest.GetAttribute(Group, "RequiredAppVersion", "Version");
                 try
                 {
                     return new Version(appVersion);

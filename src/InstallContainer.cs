@@ -214,9 +214,9 @@ namespace Telbezo.Evdavia.Update
         /// Determines whether the ILS is empty.
         /// </summary>
         /// <returns>
-        ///   <c>true</c> if this instance is installation list emtpy; otherwise, <c>false</c>.
+        ///   <c>true</c> if this instance is installation list empty; otherwise, <c>false</c>.
         /// </returns>
-        public bool IsInstallationListEmtpy()
+        public bool IsInstallationListEmpty()
         {
             return !this.installerList.InstallerListFileExists();
         }
@@ -298,9 +298,9 @@ namespace Telbezo.Evdavia.Update
 
             try
             {
-                System.Version currentUpdaterVersion;
+                System.Version currentAppVersion;
 
-                if (Utilities.GetApplicationVersion(out currentUpdaterVersion))
+                if (Utilities.GetApplicationVersion(out currentAppVersion))
                 {
                     System.Version newVersion = new System.Version(
                         appPackHeader.ContentVersion.Major,
@@ -309,10 +309,10 @@ namespace Telbezo.Evdavia.Update
                         appPackHeader.ContentVersion.Build);
 
                     System.Version oldVersion = new System.Version(
-                        currentUpdaterVersion.Major,
-                        currentUpdaterVersion.Minor,
-                        currentUpdaterVersion.Revision,
-                        currentUpdaterVersion.Build);
+                        currentAppVersion.Major,
+                        currentAppVersion.Minor,
+                        currentAppVersion.Revision,
+                        currentAppVersion.Build);
 
                     needInstallation = newVersion > oldVersion;
                 }
@@ -324,14 +324,14 @@ namespace Telbezo.Evdavia.Update
 
                 if (needInstallation)
                 {
-                    ProgressEvent.InstallationLogTraceMessage("Application update from version " + currentUpdaterVersion + " to version " + appPackHeader.ContentVersion);
+                    ProgressEvent.InstallationLogTraceMessage("Application update from version " + currentAppVersion + " to version " + appPackHeader.ContentVersion);
                 }
                 else if (forceInstallation || forceDowngrade)
                 {
                     ProgressEvent.InstallationLogTraceMessage(
                         String.Format(
                         "Application downgrade from version {0} to version {1}. Reason: forceInstallation: {2}, forceDowngrade: {3}",
-                        currentUpdaterVersion,
+                        currentAppVersion,
                         appPackHeader.ContentVersion,
                         forceInstallation,
                         forceDowngrade));
@@ -341,7 +341,7 @@ namespace Telbezo.Evdavia.Update
                 }
                 else
                 {
-                    ProgressEvent.InstallationLogTraceMessage("Application will not be installed. Use Force.txt to downgrade application from version " + currentUpdaterVersion + " to version " + appPackHeader.ContentVersion);
+                    ProgressEvent.InstallationLogTraceMessage("Application will not be installed. Use Force.txt to downgrade application from version " + currentAppVersion + " to version " + appPackHeader.ContentVersion);
                 }
             }
             catch (UpdaterException)

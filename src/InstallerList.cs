@@ -194,9 +194,9 @@ namespace Telbezo.Evdavia.Update
 
             if (!string.IsNullOrEmpty(counter))
             {
-                int nOfExtentions = int.Parse(counter);
+                int numberOfExtensions = int.Parse(counter);
 
-                for (int i = 1; i <= nOfExtentions; i++)
+                for (int i = 1; i <= numberOfExtensions; i++)
                 {
                     string key = PackPathKey + i;
 
@@ -204,7 +204,7 @@ namespace Telbezo.Evdavia.Update
                     if (!string.IsNullOrEmpty(tempFilePath))
                     {
                         inifile.DeleteSectionKey(ExtensionInstallSection, key);
-                        if (i == nOfExtentions)
+                        if (i == numberOfExtensions)
                         {
                             inifile.DeleteSection(ExtensionInstallSection);
                         }
@@ -252,9 +252,9 @@ namespace Telbezo.Evdavia.Update
             counter = inifile.ReadValue(RegistryInstallSection, NumberOfPacksKey);
             if (!string.IsNullOrEmpty(counter))
             {
-                int nOfRegistries = int.Parse(counter);
+                int numberOfRegistries = int.Parse(counter);
 
-                for (int i = 1; i <= nOfRegistries; i++)
+                for (int i = 1; i <= numberOfRegistries; i++)
                 {
                     string key = PackPathKey + i;
 
@@ -262,7 +262,7 @@ namespace Telbezo.Evdavia.Update
                     if (!string.IsNullOrEmpty(tempFilePath))
                     {
                         inifile.DeleteSectionKey(RegistryInstallSection, key);
-                        if (i == nOfRegistries)
+                        if (i == numberOfRegistries)
                         {
                             inifile.DeleteSection(RegistryInstallSection);
                         }

@@ -90,7 +90,7 @@ namespace Telbezo.Evdavia.Update
                 ReadXMLFile(reader, rootName);
         }
 
-        private void readAttributes(XmlTextReader reader, XMLElement element)
+        private void ReadAttributes(XmlTextReader reader, XMLElement element)
         {
             for (int i = 0; i < reader.AttributeCount; i++)
             {
@@ -100,7 +100,7 @@ namespace Telbezo.Evdavia.Update
             reader.MoveToElement();
         }
 
-        private void readSubElements(XmlTextReader reader, XMLElement element)
+        private void ReadSubElements(XmlTextReader reader, XMLElement element)
         {
             while (reader.Read())
             {
@@ -112,10 +112,10 @@ namespace Telbezo.Evdavia.Update
                     case XmlNodeType.Element:
                         {
                             XMLElement subElem = new XMLElement(reader.Name);
-                            readAttributes(reader, subElem);
+                            ReadAttributes(reader, subElem);
                             element.AddElement(subElem);
                             if (!reader.IsEmptyElement)
-                                readSubElements(reader, subElem);
+                                ReadSubElements(reader, subElem);
                             break;
                         }
                     case XmlNodeType.EndElement:
@@ -134,7 +134,7 @@ namespace Telbezo.Evdavia.Update
                     if (reader.Name == rootName)
                     {
                         rootElement = new XMLElement(rootName);
-                        readSubElements(reader, rootElement);
+                        ReadSubElements(reader, rootElement);
                     }
                 }
             }

@@ -33,7 +33,7 @@ namespace Telbezo.Evdavia.Update
 
     public interface IPresetFilter
     {
-        bool AllowPreset( IPresetInfo predetInfo );
+        bool AllowPreset( IPresetInfo presetInfo );
     }
 
     #region PresetOption Enum (Flags)

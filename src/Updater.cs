@@ -295,7 +295,7 @@ namespace Telbezo.Evdavia.Update
 
             if (packfileInstalled)
             {
-                if (installContainer.IsInstallationListEmtpy())
+                if (installContainer.IsInstallationListEmpty())
                 {
                     ProgressEvent.InstallationLogTraceMessage("Installation finished. Reboot Roboter");
                 }

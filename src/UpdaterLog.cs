@@ -71,7 +71,7 @@ namespace Telbezo.Evdavia.Update
             }
         }
 
-        public void AddLogEntry(UpdaterLogSeverityLevel level, string logMesssage)
+        public void AddLogEntry(UpdaterLogSeverityLevel level, string logMessage)
         {
             
             try
@@ -90,7 +90,7 @@ namespace Telbezo.Evdavia.Update
                         strLevel = "ERROR";
                         break;
                 }
-                string[] logItems = new[] { timeAsIsoFormat, strLevel, loggerName, logMesssage };
+                string[] logItems = new[] { timeAsIsoFormat, strLevel, loggerName, logMessage };
                 AddLogEntry(string.Join(" ", logItems));
             }
             catch (SystemException)
