@@ -13,9 +13,9 @@ namespace Telbezo.Evdavia.Update
         private static readonly int lineColor = RGB(192, 192, 192); // lighter gray
         
 
-        private static int RGB(int a, int b, int c)
+        private static int RGB(int red, int green, int blue)
         {
-            return (a + (b << 8) + (c << 16));
+            return (red + (green << 8) + (blue << 16));
         }
 
         /// <summary>
