@@ -305,14 +305,14 @@ namespace Telbezo.Evdavia.Update
                     System.Version newVersion = new System.Version(
                         appPackHeader.ContentVersion.Major,
                         appPackHeader.ContentVersion.Minor,
-                        appPackHeader.ContentVersion.Revision,
-                        appPackHeader.ContentVersion.Build);
+                        appPackHeader.ContentVersion.Build,
+                        appPackHeader.ContentVersion.Revision);
 
                     System.Version oldVersion = new System.Version(
                         currentAppVersion.Major,
                         currentAppVersion.Minor,
-                        currentAppVersion.Revision,
-                        currentAppVersion.Build);
+                        Math.Max(0, currentAppVersion.Build),
+                        Math.Max(0, currentAppVersion.Revision));
 
                     needInstallation = newVersion > oldVersion;
                 }

@@ -525,6 +525,15 @@ namespace Telbezo.Evdavia.Update
         protected void CopyFirmwareFilesUnencrypted(
             InstallPackage installPackage, string tempFolder, SsmInterface ssmInterface)
         {
+            string firmwareFolder = Path.Combine(tempFolder, "Firmware");
+            if (Directory.Exists(firmwareFolder))
+            {
+                // get firmware package and check compatibility and signature
+                string firmwareManifestPath = Path.Combine(firmwareFolder, "FirmwareManifest.xml");
+                FirmwareManifest firmwareManifest = new FirmwareManifest(firmwareManifestPath);
+                CheckApplicationCompatibility(firmwareManifest.RequiredAppVersion, installPackage);
+            }
+
             if (Directory.Exists(Constants.WellKnownPaths.UpdatePath))
             {
                 Utilities.DeleteDirectory(Constants.WellKnownPaths.UpdatePath);
@@ -538,14 +547,8 @@ namespace Telbezo.Evdavia.Update
             // create new firmware folder
             Directory.CreateDirectory(Constants.WellKnownPaths.FirmwarePath);
 
-            string firmwareFolder = Path.Combine(tempFolder, "Firmware");
             if (Directory.Exists(firmwareFolder))
             {
-                // get firmware package and check compatibility and signature
-                string firmwareManifestPath = Path.Combine(firmwareFolder, "FirmwareManifest.xml");
-                FirmwareManifest firmwareManifest = new FirmwareManifest(firmwareManifestPath);
-                CheckApplicationCompatibility(firmwareManifest.RequiredAppVersion, installPackage);
-    
                 Utilities.IterateDirectoryRecursive(new DirectoryInfo(firmwareFolder), new DirectoryInfo(Constants.WellKnownPaths.FirmwarePath),
                                                     string.Empty, delegate(string source, string dest)
                                                     {

@@ -94,6 +94,7 @@ namespace Telbezo.Evdavia.Update.Tests
             }
             if (fault == "otherApp")
             {
+                File.WriteAllText(Path.Combine(Directory.CreateDirectory(Constants.WellKnownPaths.FirmwarePath).FullName, "fw.bin"), "installed");
                 PackageBuilder.WritePack(pack, PackageType.Firmware, "1.0.0.0", new[] { new PackFile("Firmware/FirmwareManifest.xml",
                     "<Manifest><Firmware Version=\"1.0.0.0\"><RequiredAppVersion Version=\"2.0\"/></Firmware></Manifest>") });
             }
@@ -111,6 +112,7 @@ namespace Telbezo.Evdavia.Update.Tests
             var error = Assert.ThrowsAny<UpdaterException>(() => UpdaterFactory.CreateUpdater(pack).Install(new Updater(new Arguments(null))));
 
             Assert.Contains(message, error.Message);
+            Assert.Equal(fault == "otherApp", File.Exists(Path.Combine("FlashDisk", "Firmware", "fw.bin")));
         }
 
         private void InstallContainerOverApp(string flagFile)
@@ -132,6 +134,19 @@ namespace Telbezo.Evdavia.Update.Tests
             Assert.Equal("base 1.2.0.0", Read("FlashDisk", "Application", "Base.dll"));
             Assert.Contains("Application will not be installed. Use Force.txt to downgrade application from version 1.2.0.0 to version 1.1.0.0", Log);
             Assert.Contains("OS will not be installed. Use Force.txt to downgrade OS from 1.0.11327.0 to Version 1.0.11000.0", Log);
+        }
+
+        [Theory]
+        [InlineData("1.2.3.0")]
+        [InlineData("1.2.3")]
+        public void ApplicationOfAnOlderBuildIsNotInstalled(string installed)
+        {
+            Assert.Equal(0, Run("-u", "-file", PackageBuilder.WritePack(Path.Combine("Packs", "app.pack"), PackageType.Application, "1.2.3.0", AppFiles(installed))));
+            Container(AppPack("1.2.2.5", "older.pack"));
+
+            Assert.True(new InstallContainer().ReadContainerFile());
+
+            Assert.Contains("Application will not be installed. Use Force.txt to downgrade application from version " + installed + " to version 1.2.2.5", Log);
         }
 
         [Fact]
