@@ -34,7 +34,7 @@ namespace Telbezo.Evdavia.Update
 						if (expectvalue)
 						{
 							// Last parameter was empty
-							arguments.Add(lastparm, "");
+							arguments[lastparm] = "";
 						}
 
 					    lastparm = arg.Substring(1);
@@ -46,14 +46,14 @@ namespace Telbezo.Evdavia.Update
 						//parameter value or standalone argument
 						if (expectvalue) // value
 						{
-							arguments.Add(lastparm, arg);
+							arguments[lastparm] = arg;
 							expectvalue = false;
 						}
 						else // standalone
 						{
                             lastparm = arg;
                             
-                            arguments.Add(lastparm, "");							
+                            arguments[lastparm] = "";							
 						}
 					}
 				}

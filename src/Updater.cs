@@ -328,7 +328,7 @@ namespace Telbezo.Evdavia.Update
             }
             catch(Exception exc)
             {
-                throw new UpdaterException(string.Format(CultureInfo.InvariantCulture, "Package header corrupt: {0}: {1}", installPackageHeader, exc.Message), exc);
+                throw new UpdaterException(string.Format(CultureInfo.InvariantCulture, "Package header corrupt: {0}: {1}", packFileName, exc.Message), exc);
             }
 
 

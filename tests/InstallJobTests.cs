@@ -115,6 +115,7 @@ namespace Telbezo.Evdavia.Update.Tests
         [Theory]
         [InlineData("Program called with illegal arguments")]
         [InlineData("Program called with ambiguous arguments", "-c", "-u")]
+        [InlineData("Program called with ambiguous arguments", "-c", "-u", "-c", "-u")]
         public void WrongArgumentsAreLoggedAndExitWithMinusOne(string logged, params string[] args)
         {
             Assert.Equal(-1, Run(args));
@@ -137,20 +138,25 @@ namespace Telbezo.Evdavia.Update.Tests
             Assert.Contains("Updater Arguments c", Log);
         }
 
-        [Fact]
-        public void FailedInstallationWarnsOnTheDisplayDeletesTheInstallerListAndHalts()
+        [Theory]
+        [InlineData("container file installation failed", "Hash of body was wrong", "-c", "-gui")]
+        [InlineData("PACK file installation failed", "Package header corrupt: Packs/bad.pack: Wrong magic number", "-u", "-file", "Packs/bad.pack", "-gui")]
+        public void FailedInstallationWarnsOnTheDisplayDeletesTheInstallerListAndHalts(string shown, string logged, params string[] args)
         {
             string pack = AppPack("1.1.0.0");
             byte[] bytes = File.ReadAllBytes(pack);
             bytes[bytes.Length - 30] ^= 0xFF;
             File.WriteAllBytes(pack, bytes);
             PackageBuilder.WriteContainer(Path.Combine("USBDisk", "update.cont3"), pack);
+            File.WriteAllText(Path.Combine("Packs", "bad.pack"), "not a package");
 
             var output = new System.Text.StringBuilder();
             var start = new System.Diagnostics.ProcessStartInfo("dotnet") { WorkingDirectory = Root, RedirectStandardOutput = true };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Updater.dll"));
-            start.ArgumentList.Add("-c");
-            start.ArgumentList.Add("-gui");
+            foreach (string arg in args)
+            {
+                start.ArgumentList.Add(arg);
+            }
             using (var updater = System.Diagnostics.Process.Start(start))
             {
                 updater.OutputDataReceived += (sender, e) => { lock (output) { output.AppendLine(e.Data); } };
@@ -166,9 +172,9 @@ namespace Telbezo.Evdavia.Update.Tests
                 Assert.True(halted);
             }
 
-            Assert.Contains("[slot 3] container file installation failed", output.ToString());
+            Assert.Contains("[slot 3] " + shown, output.ToString());
             Assert.Contains("[slot 1] Power OFF system and remove USB stick", output.ToString());
-            Assert.Contains("Hash of body was wrong", Log);
+            Assert.Contains(logged, Log);
             Assert.False(InstallerListExists);
         }
     }
