@@ -36,7 +36,7 @@ namespace Telbezo.Evdavia.Update
                 {
                     return new Version(value);
                 }
-                catch (ArgumentException)
+                catch (Exception e) when (e is ArgumentException || e is FormatException || e is OverflowException)
                 {
                     throw new UpdaterException("Undefined or illegal value for Application.Version: " + value);
                 }
@@ -52,7 +52,7 @@ namespace Telbezo.Evdavia.Update
                 {
                     return new Version(value);
                 }
-                catch (ArgumentException)
+                catch (Exception e) when (e is ArgumentException || e is FormatException || e is OverflowException)
                 {
                     throw new UpdaterException("Undefined or illegal value for Application.RequiredOsVersion: " + value);
                 }
@@ -68,7 +68,7 @@ namespace Telbezo.Evdavia.Update
                 {
                     return new Version(value);
                 }
-                catch (ArgumentException)
+                catch (Exception e) when (e is ArgumentException || e is FormatException || e is OverflowException)
                 {
                     throw new UpdaterException("Undefined or illegal value for Application.SupportedDataVersion.Min: " + value);
                 }
@@ -84,7 +84,7 @@ namespace Telbezo.Evdavia.Update
                 {
                     return new Version(value);
                 }
-                catch (ArgumentException)
+                catch (Exception e) when (e is ArgumentException || e is FormatException || e is OverflowException)
                 {
                     throw new UpdaterException("Undefined or illegal value for Application.SupportedDataVersion.Max: " + value);
                 }

@@ -50,7 +50,7 @@ namespace Telbezo.Evdavia.Update
                 {
                     return new Version(versionText);
                 }
-                catch (ArgumentException)
+                catch (Exception e) when (e is ArgumentException || e is FormatException || e is OverflowException)
                 {
                     throw new UpdaterException("Undefined or illegal value for " + Group + "." + Name + ": " + versionText);
                 }
@@ -79,7 +79,7 @@ namespace Telbezo.Evdavia.Update
                 {
                     return new Version(versionText);
                 }
-                catch (ArgumentException)
+                catch (Exception e) when (e is ArgumentException || e is FormatException || e is OverflowException)
                 {
                     throw new UpdaterException("Undefined or illegal value for " + Group + "." + Name + ": " + versionText);
                 }

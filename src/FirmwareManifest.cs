@@ -35,7 +35,7 @@ namespace Telbezo.Evdavia.Update
                 {
                     return new Version(version);
                 }
-                catch (ArgumentException)
+                catch (Exception e) when (e is ArgumentException || e is FormatException || e is OverflowException)
                 {
                     throw new UpdaterException($"Undefined or illegal value for Firmware.Version: {version}");
                 }
@@ -52,7 +52,7 @@ namespace Telbezo.Evdavia.Update
                 {
                     return new Version(appVersion);
                 }
-                catch (ArgumentException)
+                catch (Exception e) when (e is ArgumentException || e is FormatException || e is OverflowException)
                 {
                     throw new UpdaterException($"Undefined or illegal value for Firmware.RequiredAppVersion: {appVersion}");
                 }

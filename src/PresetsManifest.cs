@@ -37,7 +37,7 @@ namespace Telbezo.Evdavia.Update
                 {
                     return new Version(value);
                 }
-                catch (ArgumentException)
+                catch (Exception e) when (e is ArgumentException || e is FormatException || e is OverflowException)
                 {
                     throw new UpdaterException("Undefined or illegal value for Presets.Version: " + value);
                 }
@@ -53,7 +53,7 @@ namespace Telbezo.Evdavia.Update
                 {
                     return new Version(value);
                 }
-                catch (ArgumentException)
+                catch (Exception e) when (e is ArgumentException || e is FormatException || e is OverflowException)
                 {
                     throw new UpdaterException("Undefined or illegal value for Presets.RequiredAppVersion: " + value);
                 }

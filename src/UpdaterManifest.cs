@@ -48,7 +48,7 @@ namespace Telbezo.Evdavia.Update
                 {
                     return new Version(versionText);
                 }
-                catch (ArgumentException)
+                catch (Exception e) when (e is ArgumentException || e is FormatException || e is OverflowException)
                 {
                     throw new UpdaterException("Format error " + Group + "." + Name + ": " + versionText);
                 }

@@ -259,6 +259,9 @@ namespace Telbezo.Evdavia.Update.Tests
             Assert.Equal(new Version(3, 2, 1, 0), new UpdaterManifest("Updater.xml").UpdaterVersion);
             Assert.Equal(new Version(1, 4), new DataManifest(new MemoryStream(Encoding.UTF8.GetBytes("<Manifest><Data Version=\"1.4\"/></Manifest>"))).DataVersion);
             Assert.StartsWith("Format error Updater.Version: three", Assert.Throws<UpdaterException>(() => new UpdaterManifest("Bad.xml").UpdaterVersion).Message);
+            File.WriteAllText("Bad.xml", "<Manifest><Updater Version=\"3.x\"/><Application Version=\"1.99999999999\"/></Manifest>");
+            Assert.StartsWith("Format error Updater.Version: 3.x", Assert.Throws<UpdaterException>(() => new UpdaterManifest("Bad.xml").UpdaterVersion).Message);
+            Assert.StartsWith("Undefined or illegal value for Application.Version: 1.99999999999", Assert.Throws<UpdaterException>(() => new ApplicationManifest("Bad.xml").ApplicationVersion).Message);
             Assert.StartsWith("File not found: Missing.xml", Assert.Throws<UpdaterException>(() => new UpdaterManifest("Missing.xml")).Message);
 
             File.WriteAllText("Presets.xml", Read("Presets.xml").Replace("RSI", "DSI"));
