@@ -91,6 +91,7 @@ namespace Telbezo.Evdavia.Update
                     if (!regeditProcess.WaitForExit( 2000))
                     {
                         regeditProcess.Kill();
+                        regeditProcess.WaitForExit();
                     }
 
                     ProgressEvent.InstallationLogTraceMessage(string.Format("regeditProcess exit code: {0}", regeditProcess.ExitCode));

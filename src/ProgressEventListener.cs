@@ -51,6 +51,7 @@ namespace Telbezo.Evdavia.Update
                     ProgressEvent.MessageHandler -= PutMessage;
                     SendStopMessage();
                     messageThread.Join(10 * 1000);
+                    msgEvent.Close();
                     OsServicesInterface.ClearShell();
                 }
             }

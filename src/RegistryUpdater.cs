@@ -70,6 +70,7 @@ namespace Telbezo.Evdavia.Update
                 if (!processExitedInTime)
                 {
                     regeditProcess.Kill();
+                    regeditProcess.WaitForExit();
                 }
 
                 if (regeditProcess.ExitCode == 0)

@@ -21,12 +21,14 @@ namespace Telbezo.Evdavia.Update.OsInterface
 
                 if (!NativeMethods.RuuInitialize())
                 {
+                    Dispose();
                     throw new UpdaterException("ToradexInterface.Constructor (RuuInitialize) failed");
                 }
 
                 toradexCallback = callback;
                 if (!NativeMethods.RuuSetCallback(toradexCallback))
                 {
+                    Dispose();
                     throw new UpdaterException("ToradexInterface.Constructor (RuuSetCallback) failed");
                 }
             }
